@@ -1344,8 +1344,6 @@ namespace SystemCheckNet
 		{
 			string iniSection = "Configuration";
 			string strPath = iniSetupReader.IniReadValue(iniSection, "InstallDir");
-			if(string.IsNullOrEmpty(strPath))
-				throw new Exception("Path is not specified.");
 
 			// 1st check xp32bit/vista64bit
 			RegistryKey hklmLocal;
@@ -1353,6 +1351,9 @@ namespace SystemCheckNet
 			string workingDir;
 			try
 			{
+				if(string.IsNullOrEmpty(strPath))
+					throw new Exception("Path is not specified.");
+
 				hklmLocal = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 
 				// 64 OS
