@@ -14,7 +14,7 @@ namespace SystemCheckNet.Tests
 		private string m_Root;
 		private Dictionary<string, Dictionary<string, string>> m_Ini = new Dictionary<string, Dictionary<string, string>>();
 
-		public Dictionary<string, string> Environment = new Dictionary<string, string>();
+		public Dictionary<string, string> Variables = new Dictionary<string, string>();
 		public string Log;
 
 		public SystemCheckRun()
@@ -61,6 +61,25 @@ namespace SystemCheckNet.Tests
 			File.WriteAllText(Path.Combine(folder, "values.xml"), values + "</values>\n");
 		}
 
+		/// <summary>Puts the Windows stand-ins of stubs/ (Win32 calls, Dism.exe) into the run's environment,
+		/// with accounts and feature state files of these lines in the run's folder</summary>
+		public void UseWindowsStandIns(string accounts, string features)
+		{
+			string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs"));
+			Variables["PATH"] = stubs + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH");
+			Variables["LD_LIBRARY_PATH"] = Path.Combine(stubs, "bin");
+			Variables["LD_PRELOAD"] = Path.Combine(stubs, "bin", "libkernel32.so");
+			Variables["WIN32_STUB_ACCOUNTS"] = Path.Combine(m_Root, "accounts.txt");
+			Variables["DISM_STUB_STATE"] = FeaturesFile;
+			File.WriteAllText(Variables["WIN32_STUB_ACCOUNTS"], accounts + "\n");
+			File.WriteAllText(FeaturesFile, features + "\n");
+		}
+
+		public string FeaturesFile
+		{
+			get { return Path.Combine(m_Root, "features.txt"); }
+		}
+
 		/// <summary>Runs SystemCheck.exe mode=Silent; Log holds the log file's text, or null when none was written</summary>
 		public int Run(string logFilePath = null)
 		{
@@ -72,7 +91,7 @@ namespace SystemCheckNet.Tests
 			info.WorkingDirectory = Path.Combine(m_Root, "setup", "bin");
 			info.EnvironmentVariables["TEMP"] = Path.Combine(m_Root, "temp");
 			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
-			foreach (KeyValuePair<string, string> kv in Environment)
+			foreach (KeyValuePair<string, string> kv in Variables)
 				info.EnvironmentVariables[kv.Key] = kv.Value;
 
 			using (Process process = Process.Start(info))
