@@ -8,6 +8,8 @@ namespace SystemCheckNet.Tests
 	/// <summary>The SQL check, run against the SQL Server stand-in of stubs/ with SQL Server authentication</summary>
 	public class SqlServerTests
 	{
+		private const string Version = "Microsoft SQL Server 2019 (RTM) - 15.0.2000.5 (X64)";
+
 		private class SqlServerStandIn : IDisposable
 		{
 			private Process m_Process;
@@ -45,7 +47,7 @@ namespace SystemCheckNet.Tests
 		[Fact]
 		public void ServerVersionIsComparedWithSqlMinVersion()
 		{
-			using (SqlServerStandIn server = new SqlServerStandIn("Microsoft SQL Server 2019 (RTM) - 15.0.2000.5 (X64)"))
+			using (SqlServerStandIn server = new SqlServerStandIn(Version))
 			using (SystemCheckRun run = SqlRun(server.Address, "setup", "Sql-Passw0rd"))
 			{
 				run.Set("Configuration", "SqlMinVersion", "15.0");
@@ -63,7 +65,7 @@ namespace SystemCheckNet.Tests
 		[Fact]
 		public void SqlLoginErrorsAreLogged()
 		{
-			using (SqlServerStandIn server = new SqlServerStandIn("Microsoft SQL Server 2019 (RTM) - 15.0.2000.5 (X64)"))
+			using (SqlServerStandIn server = new SqlServerStandIn(Version))
 			using (SystemCheckRun run = SqlRun(server.Address, "setup", "wrong"))
 			{
 				run.Run();

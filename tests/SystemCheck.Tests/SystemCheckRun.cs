@@ -80,8 +80,9 @@ namespace SystemCheckNet.Tests
 			get { return Path.Combine(m_Root, "features.txt"); }
 		}
 
-		/// <summary>Runs SystemCheck.exe mode=Silent; Log holds the log file's text, or null when none was written</summary>
-		public int Run(string logFilePath = null)
+		/// <summary>Runs SystemCheck.exe mode=Silent; Log holds the text of the log file, where [Log] LogFilePath
+		/// or else TEMP puts it, or null when none was written</summary>
+		public int Run()
 		{
 			string ini = string.Join("\n", m_Ini.Select(s => "[" + s.Key + "]\n" + string.Join("\n", s.Value.Select(kv => kv.Key + "=" + kv.Value))));
 			File.WriteAllText(Path.Combine(m_Root, "CustomSetup.ini"), ini + "\n");
@@ -102,7 +103,9 @@ namespace SystemCheckNet.Tests
 					throw new TimeoutException("SystemCheck.exe did not end");
 				}
 
-				string logFile = logFilePath ?? Path.Combine(m_Root, "temp", "IcoPrepareSystem.log");
+				string logFile;
+				if (!m_Ini["Log"].TryGetValue("LogFilePath", out logFile) || logFile.Length == 0)
+					logFile = Path.Combine(m_Root, "temp", "IcoPrepareSystem.log");
 				Log = File.Exists(logFile) ? File.ReadAllText(logFile) : null;
 				return process.ExitCode;
 			}

@@ -16,7 +16,7 @@ namespace SystemCheckNet.Tests
 				string logFile = Path.Combine(run.Root, "check.log");
 				run.Set("Log", "LogFilePath", logFile);
 
-				Assert.Equal(0, run.Run(logFile));
+				Assert.Equal(0, run.Run());
 				Assert.Contains("Checking INI configuration. Done.", run.Log);
 				Assert.Contains("System Check. Done.", run.Log);
 				Assert.False(File.Exists(Path.Combine(run.Root, "temp", "IcoPrepareSystem.log")));
