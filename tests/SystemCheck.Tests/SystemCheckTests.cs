@@ -105,11 +105,21 @@ namespace SystemCheckNet.Tests
 				Assert.Contains("product of higher version installed", run.Log);
 				Assert.Contains("Checking for mismatching versions. Canceled.", run.Log);
 
+				// same major and minor version, higher build
+				run.SeedRegistry(Uninstall + OtherSetupId, "DisplayName", "GALVINEX Server", "DisplayVersion", "11.2.5");
+				run.Run();
+				Assert.Contains("product of higher version installed", run.Log);
+
 				run.SeedRegistry(Uninstall + OtherSetupId, "DisplayName", "GALVINEX Server", "DisplayVersion", "11.1.0");
 				run.Run();
 				Assert.Contains("GALVINEX Server v11.1.0", run.Log);
 				Assert.Contains("Checking for mismatching versions. Done.", run.Log);
 				Assert.Contains("System Check. Done.", run.Log);
+
+				// lower major version
+				run.SeedRegistry(Uninstall + OtherSetupId, "DisplayName", "GALVINEX Server", "DisplayVersion", "10.5.0");
+				run.Run();
+				Assert.Contains("GALVINEX Server v10.5.0", run.Log);
 
 				run.SeedRegistry(Uninstall + OtherSetupId);
 				run.Set("Upgrade", "Upgrade", "1");

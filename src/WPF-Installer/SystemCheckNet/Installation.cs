@@ -128,7 +128,7 @@ namespace SystemCheckNet
 				m_DisplayVersion = null;
 				m_InstStatus = InstStatusEnum.UnDefined;
 			}
-			else if (m_DisplayVersion.Major == CurrentVersion.Major && m_DisplayVersion.Minor < CurrentVersion.Minor)
+			else if (m_DisplayVersion.Major == CurrentVersion.Major && m_DisplayVersion.Minor < CurrentVersion.Minor || m_DisplayVersion.Major < CurrentVersion.Major)
 			{
 				m_InstStatus = Installation.InstStatusEnum.Past;
 			}
@@ -136,7 +136,7 @@ namespace SystemCheckNet
 			{
 				m_InstStatus = Installation.InstStatusEnum.Past;
 			}
-			else if (m_DisplayVersion.Major == CurrentVersion.Major && m_DisplayVersion.Minor > CurrentVersion.Minor || m_DisplayVersion.Major > CurrentVersion.Major)
+			else if (m_DisplayVersion.Major == CurrentVersion.Major && m_DisplayVersion.Minor > CurrentVersion.Minor || m_DisplayVersion.Major > CurrentVersion.Major || m_DisplayVersion.Major == CurrentVersion.Major && m_DisplayVersion.Minor == CurrentVersion.Minor && m_DisplayVersion.Build > CurrentVersion.Build)
 			{
 				m_InstStatus = Installation.InstStatusEnum.Future;
 			}

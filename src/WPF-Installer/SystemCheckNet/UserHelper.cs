@@ -100,7 +100,7 @@ namespace SystemCheckNet
 					deGroup = new DirectoryEntry(@"LDAP://" + group);
 
 					// Add as member
-					deGroup.Properties["member"].Add(username);
+					deGroup.Properties["member"].Add(deUser.Properties["distinguishedName"].Value);
 					deGroup.CommitChanges();
 				}
 			}
