@@ -27,8 +27,8 @@ namespace SystemCheckNet
 		private static string myID = "IcoSystemCheck";
 		private static string myName = "System Check";
 
-		private static string custiomSetupIniName = "CustomSetup.ini";
-		private static FileInfo iniSetupFile = new FileInfo(Path.Combine (new DirectoryInfo (Environment.CurrentDirectory).Parent.Parent.FullName, custiomSetupIniName));
+		private static string customSetupIniName = "CustomSetup.ini";
+		private static FileInfo iniSetupFile = new FileInfo(Path.Combine (new DirectoryInfo (Environment.CurrentDirectory).Parent.Parent.FullName, customSetupIniName));
 		private static IniFile iniSetupReader = new IniFile(iniSetupFile.FullName);
 
 		private static string savedSetupIniName = "IcoCustomSetup.ini";
@@ -316,7 +316,7 @@ namespace SystemCheckNet
 
 		private static void ParseArguments(ref string[] args)
 		{
-			// silent mode means no dialog boxes and no privompts
+			// silent mode means no dialog boxes and no prompts
 
 			if (args == null || args.Length == 0)
 				return;
@@ -1188,7 +1188,7 @@ namespace SystemCheckNet
 				}
 				else
 				{
-					bool isMsaEac = false;
+					bool useMsa = false;
 
 					if (TakeConfigurationFromIni("UserUseSavedValues") && iniSavedFile.Exists)
 					{
@@ -1197,7 +1197,7 @@ namespace SystemCheckNet
 						if (string.IsNullOrEmpty(fullUserName))
 							throw new Exception("Full User Name is empty.");
 						
-						isMsaEac = TakeConfigurationFromIni("UserUseMsa");
+						useMsa = TakeConfigurationFromIni("UserUseMsa");
 
 						string[] someStr = fullUserName.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 						if (someStr == null || someStr.Length < 2)
@@ -1205,7 +1205,7 @@ namespace SystemCheckNet
 						userDomain = someStr[0];
 						userName = someStr[1];
 
-						if (!isMsaEac)
+						if (!useMsa)
 						{
 							strPw = iniSetupReader.IniReadValue(iniSection, "UserRetypePassword");
 							if (string.IsNullOrEmpty(strPw))
@@ -1234,8 +1234,8 @@ namespace SystemCheckNet
 							if (string.IsNullOrEmpty(userName))
 								throw new Exception("User Name is empty.");
 
-							isMsaEac = iniSetupReader.IniReadValue(iniSection, "UseMsa").Trim() == "1";
-							if (!isMsaEac)
+							useMsa = iniSetupReader.IniReadValue(iniSection, "UseMsa").Trim() == "1";
+							if (!useMsa)
 							{
 								strPw = iniSetupReader.IniReadValue(iniSection, "UserPassword");
 								if (string.IsNullOrEmpty(strPw))
@@ -1244,7 +1244,7 @@ namespace SystemCheckNet
 						}
 					}
 
-					if (isMsaEac)
+					if (useMsa)
 						isValid = UserHelper.ValidateMsaUser(userDomain, userName, out errDescr);
 					else
 						isValid = UserHelper.ValidateUser(userDomain, userName, strPw, out errDescr);

@@ -16,7 +16,7 @@ namespace SystemCheckNet
 		{
 			errDescr = null;
 			string sqlVersion = string.Empty;
-			const string sqlNofVersion = @"\d{1,4}\.\d{1,4}\.\d{2,4}\.\d{1,4}";
+			const string sqlVersionPattern = @"\d{1,4}\.\d{1,4}\.\d{2,4}\.\d{1,4}";
 
 			try
 			{
@@ -46,7 +46,7 @@ namespace SystemCheckNet
 				}
 
 
-				Regex regEx = new Regex(sqlNofVersion);
+				Regex regEx = new Regex(sqlVersionPattern);
 				Match match = regEx.Match(sqlVersion);
 				if (match == null || match.Value == null)
 					throw new Exception("Could not retrieve SQL Server version.");

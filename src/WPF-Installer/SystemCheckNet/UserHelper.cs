@@ -190,11 +190,11 @@ namespace SystemCheckNet
 					throw new Exception("Invalid credentials. Domain/Server name, Username, Password should not be empty.");
 
 				// Logon using Win32
-				IntPtr jtoken;
-				if (UserHelper.LogonUser(username, domain, password, LogonTypes.Network, LogonProviders.Default, out jtoken))
+				IntPtr token;
+				if (UserHelper.LogonUser(username, domain, password, LogonTypes.Network, LogonProviders.Default, out token))
 				{
-					identity = new WindowsIdentity(jtoken);
-					CloseHandle(jtoken);
+					identity = new WindowsIdentity(token);
+					CloseHandle(token);
 				}
 
 				if (identity == null)
@@ -219,11 +219,11 @@ namespace SystemCheckNet
 			try
 			{
 				// Obtain the SID of the user
-				IntPtr jtoken;
-				if (UserHelper.LogonUser(username, domain, password, LogonTypes.Network, LogonProviders.Default, out jtoken))
+				IntPtr token;
+				if (UserHelper.LogonUser(username, domain, password, LogonTypes.Network, LogonProviders.Default, out token))
 				{
-					identity = new WindowsIdentity(jtoken);
-					CloseHandle(jtoken);
+					identity = new WindowsIdentity(token);
+					CloseHandle(token);
 				}
 			}
 			catch
