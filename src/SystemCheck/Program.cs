@@ -1073,12 +1073,10 @@ namespace SystemCheckNet
 			{ }
 
 			OSVERSIONINFOEX osVersionInfo;
-			OperatingSystem os;
 			try
 			{
 				// http://mytecbits.com/microsoft/dot-net/detect-edition-using-oswlist
 				osVersionInfo = new OSVERSIONINFOEX();
-				os = Environment.OSVersion;
 				osVersionInfo.dwOSVersionInfoSize = Marshal.SizeOf(typeof(OSVERSIONINFOEX));
 				if(!GetVersionEx(ref osVersionInfo))
 					return false;
@@ -1129,7 +1127,6 @@ namespace SystemCheckNet
 			{
 				// http://mytecbits.com/microsoft/dot-net/detect-edition-using-oswlist
 				OSVERSIONINFOEX osVersionInfo = new OSVERSIONINFOEX();
-				OperatingSystem os = Environment.OSVersion;
 				osVersionInfo.dwOSVersionInfoSize = Marshal.SizeOf(typeof(OSVERSIONINFOEX));
 				if (!GetVersionEx(ref osVersionInfo))
 					return false;

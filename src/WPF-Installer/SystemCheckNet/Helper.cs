@@ -79,7 +79,6 @@ namespace SystemCheckNet
 			try
 			{
 				OSVERSIONINFOEX osVersionInfo = new OSVERSIONINFOEX();
-				OperatingSystem os = Environment.OSVersion;
 
 				osVersionInfo.dwOSVersionInfoSize = Marshal.SizeOf(typeof(OSVERSIONINFOEX));
 				

@@ -51,7 +51,6 @@ namespace SystemCheckNet
 				if (match == null || match.Value == null)
 					throw new Exception("Could not retrieve SQL Server version.");
 
-				string matchValue = match.Value;
 				Version installedVersion = new Version(match.Value);
 				Version minimumVersion = new Version(minVersion);
 
